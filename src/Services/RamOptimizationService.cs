@@ -28,9 +28,9 @@ public sealed class RamOptimizationService
                 if (proc.Id == ownPid || proc.Id == 0 || proc.Id == 4)
                     continue;
 
-                // 0x0600 combines PROCESS_QUERY_INFORMATION and PROCESS_SET_QUOTA, the rights
+                // 0x0500 combines PROCESS_QUERY_INFORMATION and PROCESS_SET_QUOTA, the rights
                 // EmptyWorkingSet needs.
-                IntPtr handle = NativeMethods.OpenProcess(0x0600u, false, proc.Id);
+                IntPtr handle = NativeMethods.OpenProcess(0x0500u, false, proc.Id);
                 if (handle == IntPtr.Zero)
                 {
                     failedCount++;
