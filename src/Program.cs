@@ -63,6 +63,9 @@ while (Console.ReadLine() is string line)
         case "tcp" when arg == "restore":
             network.RestoreTcpSettings();
             break;
+        case "tcp":
+            Console.WriteLine("Usage: tcp [restore]");
+            break;
         case "clean":
             ShaderCleanResult? cleaned = arg switch
             {
@@ -90,9 +93,6 @@ while (Console.ReadLine() is string line)
                 Console.WriteLine(OptimizationService.KillProcess(pid) ? $"Killed {pid}." : $"Could not kill {pid}.");
             else
                 Console.WriteLine("Usage: kill PID");
-            break;
-        case "tcp":
-            Console.WriteLine("Usage: tcp [restore]");
             break;
         default:
             Console.WriteLine(help);
