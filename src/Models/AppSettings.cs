@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using SpdUp.Core;
 
 namespace SpdUp.Models;
 
@@ -54,7 +55,12 @@ public sealed class AppSettings
                 return JsonSerializer.Deserialize<AppSettings>(json, _jsonOpts) ?? new AppSettings();
             }
         }
-        catch { /* first run */ }
+        catch (Exception ex)
+        {
+            // The next Save overwrites the file, so an unreadable one is kept beside it.
+            Logger.Warn($"Settings file unreadable, defaults used: {ex.Message}");
+            try { File.Copy(_filePath, _filePath + ".bak", overwrite: true); } catch { }
+        }
         return new AppSettings();
     }
 

@@ -204,9 +204,11 @@ public sealed class OptimizationService
         try
         {
             using var proc = Process.GetProcessById(pid);
+            // Read before Kill: an exited process has no name to read.
+            string name = proc.ProcessName;
             // Kills the whole tree, including child processes.
             proc.Kill(entireProcessTree: true);
-            Logger.Info($"Killed process {proc.ProcessName} (PID {pid}).");
+            Logger.Info($"Killed process {name} (PID {pid}).");
             return true;
         }
         catch (Exception ex)

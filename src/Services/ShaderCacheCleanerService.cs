@@ -70,15 +70,16 @@ public static class ShaderCacheCleanerService
 
         try
         {
-            // Length is read before Delete, so a file that cannot be deleted still counts toward
-            // freed bytes but not toward fileCount.
+            // Length is read before Delete but counted after it, so a file that cannot be deleted
+            // counts toward neither freed bytes nor fileCount.
             foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
             {
                 try
                 {
                     var info = new FileInfo(file);
-                    freed += info.Length;
+                    long length = info.Length;
                     info.Delete();
+                    freed += length;
                     fileCount++;
                 }
                 catch { /* locked files etc. */ }
