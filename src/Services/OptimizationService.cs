@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using SpdUp.Core;
 using SpdUp.Models;
 
@@ -67,8 +67,8 @@ public sealed class OptimizationService
                 {
                     try
                     {
-                        using var sc = new System.ServiceProcess.ServiceController(svcName);
-                        if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Running)
+                        using var sc = new ServiceController(svcName);
+                        if (sc.Status == ServiceControllerStatus.Running)
                         {
                             // Stop is not awaited to completion here, unlike StopService; the
                             // service may still be stopping when the boost is reported.
@@ -141,8 +141,8 @@ public sealed class OptimizationService
                 {
                     try
                     {
-                        using var sc = new System.ServiceProcess.ServiceController(svcName);
-                        if (sc.Status == System.ServiceProcess.ServiceControllerStatus.Stopped)
+                        using var sc = new ServiceController(svcName);
+                        if (sc.Status == ServiceControllerStatus.Stopped)
                         {
                             sc.Start();
                             Logger.Info($"Restarted service: {sc.DisplayName}");
